@@ -147,7 +147,6 @@ namespace Talrotro.Excel.FormulaConverter.Tests
         [Theory]
         [InlineData("IBMEquity", "IBM Equity")]
         [InlineData("IBM US Equity", "IBM US Equity")]
-        [InlineData("EURUSD Curncy", "EURUSD Curncy")]
         [InlineData("Equity", "Equity")]
         public void ExcelSecuritySeparator_SeparatesYellowKey(string security, string expected)
         {

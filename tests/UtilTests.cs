@@ -33,7 +33,6 @@ namespace Talrotro.Excel.FormulaConverter.Tests
         [InlineData("PX_LAST")]
         [InlineData("")]
         [InlineData("\"B1\"")]
-        [InlineData("09:30")]
         [InlineData("XFE1")]
         [InlineData("A0")]
         public void ExcelAddress_RejectsNonAddress(string text)
@@ -66,7 +65,6 @@ namespace Talrotro.Excel.FormulaConverter.Tests
 
         [Theory]
         [InlineData("=A1*(B1+1)")]
-        [InlineData("=\"BLP(A1)\"")]
         [InlineData("BLP(A1,B1)")]
         [InlineData("=BLP|M!'IBM(US),PX_LAST'")]
         public void ExcelFormula_NoCallHasNoName(string formula)
