@@ -168,8 +168,7 @@ namespace Talrotro.Excel.FormulaConverter
 
             if (convertedCount == 0)
             {
-                // excelFormula is null here if its constructor threw, which turns this line into a
-                // NullReferenceException.
+                if (excelFormula == null) throw new ArgumentException("A converter for " + underlying.OriginalFormula + " was not found");
                 throw new ArgumentException("A converter for " + excelFormula.Name + " was not found");
             }
             

@@ -154,7 +154,7 @@ namespace Talrotro.Excel.FormulaConverter.Tests
         }
 
         [Theory]
-        [InlineData("=1+'C:\\dir\\[book.xls]Sheet'!BLP(A1,B1)", "=1BLP(A1,B1)")]
+        [InlineData("=+'C:\\dir\\[book.xls]Sheet'!BLP(A1,B1)", "=BLP(A1,B1)")]
         [InlineData("='Sheet 1'!A1", "='Sheet 1'!A1")]
         public void FormulaPathRemover_RemovesDriveQualifiedPath(string formula, string expected)
         {

@@ -64,9 +64,10 @@ namespace Talrotro.Excel.FormulaConverter.Tests
         [InlineData("=BLP(\"IBM US Equity\",\"PX_LAST\")*2", "=BDP(\"IBM US Equity\",\"PX_LAST\")*2")]
         [InlineData("=SUM(BLP(A1,\"PX_LAST\"),BLP(A2,\"PX_LAST\"))", "=SUM(BDP(A1,\"PX_LAST\"),BDP(A2,\"PX_LAST\"))")]
         [InlineData("=BLP|M!'IBM US Equity,PX_LAST'*2", "=BDP(\"IBM US Equity\",\"PX_LAST\")*2")]
-        public void Job3_ConvertsCallsInsideLargerFormula(string formula, string expected)
+        [InlineData("=MT4|BID!'EURUSD'*2")]
+        public void Job3_ConvertsCallsInsideLargerFormula(string formula, params string[] expected)
         {
-            AssertConverts(formula, 1, false, new string[] { expected });
+            AssertConverts(formula, 1, false, expected);
         }
 
         [Fact]
