@@ -224,8 +224,11 @@ namespace Talrotro.Excel.FormulaConverter
                 value = xPathNodeIteratorParam.Current.GetAttribute("Out", string.Empty);
             }
 
-            // Throws a null reference when the report has no reportFunction attribute.
-            functionMetaData.MapStandardKeyValueToDisplay(ref key, ref value);
+            // A report without a reportFunction attribute keeps the standard key and value.
+            if (functionMetaData != null)
+            {
+                functionMetaData.MapStandardKeyValueToDisplay(ref key, ref value);
+            }
         }
 
         public bool ExpandFields(int index)

@@ -298,7 +298,7 @@ namespace Talrotro.Excel.FormulaConverter
 				}
 			}         
                         
-			int num = idx - leftBLPSdx + 1;
+			int num = Math.Min(idx + 1, sb.Length) - leftBLPSdx;
             string subStr = sb.ToString().Substring(leftBLPSdx, num);
             sb.Remove(leftBLPSdx, num);
             // Recurses through the factory with an added leading "=", so that the segment parses

@@ -46,11 +46,11 @@ namespace Talrotro.Excel.FormulaConverter
 						throw new InvalidOperationException("Cannot convert time series relative to start date when Period=D explicitly and unit of Points is D.");
 				}
 			}
-			if (end == null)
+			if (end == null && String.IsNullOrEmpty(points))
 			{
 				throw new ArgumentException("End date or points argument is required");
 			}
-			if (end.Equals("NOW", StringComparison.OrdinalIgnoreCase))
+			if ("NOW".Equals(end, StringComparison.OrdinalIgnoreCase))
 			{
 				// NOW becomes an empty end date, meaning the current date.
 				end = "";

@@ -273,7 +273,7 @@ namespace Talrotro.Excel.FormulaConverter {
 
 			
 			//result of the below is a bit, BDS(args,fields,"BDX(args,fields)")
-			int length = parserIdx - pos + 1;
+			int length = Math.Min(parserIdx + 1, sb.Length) - pos;
    			string substring = sb.ToString().Substring(pos, length);
 			string prevRemoved =  sb.Remove(pos, length).ToString();
 			string[] formulas = factory.Create(substring.Insert(0, "="), underlying.OriginalIsArray, underlying.IsVertical).Convert();

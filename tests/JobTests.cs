@@ -53,6 +53,7 @@ namespace Talrotro.Excel.FormulaConverter.Tests
         [InlineData("=BLP|M!'IBM USEquity,PX_LAST'", "=BDP(\"IBM US Equity\",\"PX_LAST\")")]
         [InlineData("=BLP|H!'IBM US Equity,PX_LAST,Start=01/01/2020,End=NOW,Period=W'", "=BDH(\"IBM US Equity\",\"PX_LAST\",\"01/01/2020\",\"\",\"Per=W\",\"Dts=S\")")]
         [InlineData("=BLP|H!'IBM US Equity,PX_LAST,End=NOW,Points=5,Period=D'", "=BDH(\"IBM US Equity\",\"PX_LAST\",\"ED-10AD\",\"\",\"Points=5\",\"Per=D\",\"Dts=S\")")]
+        [InlineData("=BLP|H!'IBM US Equity,PX_LAST,Points=5,Period=D'", "=BDH(\"IBM US Equity\",\"PX_LAST\",\"ED-10AD\",\"\",\"Points=5\",\"Per=D\",\"Dts=S\")")]
         [InlineData("=BLP|H!'IBM US Equity,PX_LAST,Start=01/01/2020,Foo=1'")]
         public void Job2_ConvertsDDELink(string formula, params string[] expected)
         {
@@ -64,6 +65,7 @@ namespace Talrotro.Excel.FormulaConverter.Tests
         [InlineData("=BLP(\"IBM US Equity\",\"PX_LAST\")*2", "=BDP(\"IBM US Equity\",\"PX_LAST\")*2")]
         [InlineData("=SUM(BLP(A1,\"PX_LAST\"),BLP(A2,\"PX_LAST\"))", "=SUM(BDP(A1,\"PX_LAST\"),BDP(A2,\"PX_LAST\"))")]
         [InlineData("=BLP|M!'IBM US Equity,PX_LAST'*2", "=BDP(\"IBM US Equity\",\"PX_LAST\")*2")]
+        [InlineData("=BLP(\"IBM US Equity\",\"PX_LAST\")+BLP|M!'IBM US Equity,PX_OPEN'", "=BDP(\"IBM US Equity\",\"PX_LAST\")+BDP(\"IBM US Equity\",\"PX_OPEN\")")]
         [InlineData("=MT4|BID!'EURUSD'*2")]
         public void Job3_ConvertsCallsInsideLargerFormula(string formula, params string[] expected)
         {
