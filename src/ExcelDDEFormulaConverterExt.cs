@@ -176,7 +176,7 @@ namespace Talrotro.Excel.FormulaConverter
 		}
 		public string OriginalFormula
 		{
-			get { return this.underlying.OriginalFormula.ToString(); }
+			get { return this.underlying.OriginalFormula; }
 		}
 		public bool IsVertical
 		{

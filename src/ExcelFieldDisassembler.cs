@@ -174,8 +174,7 @@ namespace Talrotro.Excel.FormulaConverter
                 size = fieldListAsAddress.Row2Num - fieldListAsAddress.RowNum + 1;
             }
 
-            string[] disassembled = null;
-            disassembled = new string[size];
+            string[] disassembled = new string[size];
             for (int i = 0; i < size; i++)
             {
                 disassembled[i] = fieldListTopLeft.ToString(fieldListTopLeft.FixRow, fieldListTopLeft.FixCol);

@@ -58,13 +58,13 @@ namespace Talrotro.Excel.FormulaConverter
             // What we get depends on the formula we are dealing with and the sophistication we're using in extracting fields from x.
             string[] fields;
             bool explicitFields;
-            System.Collections.Generic.List<IFormulaArgument> inlineOverrides;
+            List<IFormulaArgument> inlineOverrides;
             int explicitOverridesCount;
             fieldAndOverrideParser.ParseFieldsAndOverrides(originalFormula.Params, argMapper, fieldDisassembler, out fields, out explicitFields, out inlineOverrides, out explicitOverridesCount);
             // A multi-field RTD formula can only be expanded when the source was an array formula.
             if (string.Compare(originalFormula.Name, "rtd", true) == 0 && fields.Length > 1 && !OriginalIsArray)
             {
-                throw new System.InvalidOperationException("Source formula is not an array formula but specifies fields in array form.");
+                throw new InvalidOperationException("Source formula is not an array formula but specifies fields in array form.");
             }
 
             string[] results = null;

@@ -154,7 +154,7 @@ namespace Talrotro.Excel.FormulaConverter {
 
 
 		public string OriginalFormula {
-			get { return underlying.OriginalFormula.ToString(); }
+			get { return underlying.OriginalFormula; }
 		}
 
 		public bool IsVertical {

@@ -203,17 +203,16 @@ namespace Talrotro.Excel.FormulaConverter
                     return returnString;
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Any failure makes the method return null, the same result as no match.
-                string x = ex.Message;  //break point trace ex
             }
 
             return null;
         }
         public string OriginalFormula
         {
-            get { return this.originalFormula.ToString(); }
+            get { return this.originalFormula; }
         }
         public bool IsVertical
         {

@@ -6,7 +6,7 @@ namespace Talrotro.Excel.FormulaConverter {
 
     public class FormulaConverterFactoryExt : IFormulaConverterFactory
     {
-		private readonly Talrotro.Excel.FormulaRendering.IFormulaStringBuilder formulaStringBuilder;
+		private readonly IFormulaStringBuilder formulaStringBuilder;
 		private readonly IFieldDisassembler fieldDisassembler;
 		private readonly IFieldAndOverrideParser fieldAndOverrideParser;
 		private readonly IFormulaConverterFactory underlying;
