@@ -288,11 +288,10 @@ namespace Talrotro.Excel.FormulaConverter
 			
 			int idx = leftBLPSdx + BLPmatched.Length;
 			
-			// The call ends at the next apostrophe (char 39), or at the end of the text when there
-			// is none.
+			// The call ends at the next apostrophe, or at the end of the text when there is none.
 			for ( ; idx < sb.Length; idx++)
 			{				
-				if (sb[idx] == (char)39)
+				if (sb[idx] == '\'')
 				{
 					break;
 				}

@@ -72,7 +72,7 @@ namespace Talrotro.Excel.FormulaConverter {
         {
 			string[] retVal = null;
 			bool throwException = false;
-			bool isValidExceFormula = false;
+			bool isValidExcelFormula = false;
 			convertedCount = 0;
 			try
 			{
@@ -82,7 +82,7 @@ namespace Talrotro.Excel.FormulaConverter {
 					// converter; a parse failure falls through to the inner-call rewrite.
 					excelFormula = new ExcelFormula(underlying.OriginalFormula, true, new CSVReader(true));
 					if (excelFormula.Name != null) {
-						isValidExceFormula = true;
+						isValidExcelFormula = true;
 					}
 				} 
 				catch (ArgumentException) 
@@ -90,7 +90,7 @@ namespace Talrotro.Excel.FormulaConverter {
 					throwException = true;
 				}
 
-				if (isValidExceFormula) {
+				if (isValidExcelFormula) {
 					retVal = underlying.Convert(formulaCountLimit);
 					if (retVal.Length > 0)
 					{
